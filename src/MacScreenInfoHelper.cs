@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using AppWindowManager;
+using static AppWindowManager;
 using static MacKeyMouseSimulator;
 
 namespace PlatformAbstraction.Mac

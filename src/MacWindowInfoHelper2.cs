@@ -2,7 +2,7 @@ using AppKit;
 using Foundation;
 using System;
 using System.Runtime.InteropServices;
-using AppWindowManager;
+using static AppWindowManager;
 using CoreGraphics;
 
 
