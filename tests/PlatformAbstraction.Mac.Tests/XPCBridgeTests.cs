@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace PlatformAbstraction.Mac.Tests
+{
+    public class XPCBridgeTests
+    {
+        private readonly XPCBridge bridge = XPCBridge.GetInstance();
+
+        [Fact]
+        public async Task DisplayWake_CompletesWithTheHelpersAnswerForTheSecondsGiven()
+        {
+            Assert.Equal("wake scheduled in 30 s", await bridge.DisplayWake(30));
+        }
+
+        [Fact]
+        public void IsUserLoggedIn_AllowsTheTcpServiceOnlyWhenNobodyIsLoggedIn()
+        {
+            XPCBridgeShare.Instance.AllowToTCPConnetService = MacXPCBridge.isUserLoggedInOS();
+
+            bool loggedIn = bridge.IsUserLoggedIn();
+
+            Assert.Equal(!loggedIn, XPCBridgeShare.Instance.AllowToTCPConnetService);
+        }
+
+        [Fact]
+        public void Commands_ReachTheHelperAndItsAnswerIsPrinted()
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                bridge.StartService();
+                bridge.SetRunAtLoadOfPlist("/tmp/x.plist", 0);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Equal(
+                "XPC result: launchctl_load com.WellaNo.TeamAnywhere.service /Library/LaunchDaemons/com.WellaNo.TeamAnywhere.service.plist Root: done\n" +
+                "XPC result: RunAtLoad=0 /tmp/x.plist: done\n",
+                output.ToString());
+        }
+
+        [Fact]
+        public async Task Sandbox_StopsTheCalls()
+        {
+            bool sandboxed = XPCBridgeShare.Instance.AppSandbox;
+            XPCBridgeShare.Instance.AllowToTCPConnetService = true;
+            XPCBridgeShare.Instance.AppSandbox = true;
+            try
+            {
+                Assert.True(bridge.IsAppSandbox());
+                Assert.Null(await bridge.DisplayWake(30));
+                Assert.False(bridge.IsUserLoggedIn());
+                Assert.True(XPCBridgeShare.Instance.AllowToTCPConnetService);
+            }
+            finally
+            {
+                XPCBridgeShare.Instance.AppSandbox = sandboxed;
+            }
+        }
+    }
+}
