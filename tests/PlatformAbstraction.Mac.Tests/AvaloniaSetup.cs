@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using Xunit;
 
 // The conductor's device tables and the overlay are shared by the whole process.
@@ -12,13 +13,16 @@ namespace PlatformAbstraction.Mac.Tests
     {
         /// <summary>
         /// The host app's part: Avalonia's platform, headless, once for the test run.
+        /// The dispatcher is never run here, so awaits must not be posted to it.
         /// </summary>
         [ModuleInitializer]
         internal static void Setup()
         {
+            SynchronizationContext previous = SynchronizationContext.Current;
             AppBuilder.Configure<Application>()
                 .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true })
                 .SetupWithoutStarting();
+            SynchronizationContext.SetSynchronizationContext(previous);
         }
     }
 }
