@@ -41,7 +41,7 @@ while (true)
             Console.WriteLine(Encoding.UTF8.GetString(text));
         }
     }
-    catch (Exception ex) when (ex is IOException or CryptographicException)
+    catch (Exception ex) when (ex is IOException or CryptographicException or InvalidDataException)
     {
         Console.WriteLine("agent: bad frame, connection dropped: " + ex.Message);
     }

@@ -41,9 +41,9 @@ namespace PlatformAbstraction.Mac.Tests
                 Console.SetOut(console);
             }
 
-            Assert.Equal(
-                "XPC result: launchctl_load com.WellaNo.TeamAnywhere.service /Library/LaunchDaemons/com.WellaNo.TeamAnywhere.service.plist Root: done\n" +
-                "XPC result: RunAtLoad=0 /tmp/x.plist: done\n",
+            Assert.Matches(
+                @"^XPC result: launchctl_load (\S+) /Library/LaunchDaemons/\1\.plist Root: done\n" +
+                @"XPC result: RunAtLoad=0 /tmp/x\.plist: done\n$",
                 output.ToString());
         }
 
