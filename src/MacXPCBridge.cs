@@ -1,6 +1,7 @@
 using TALRORO.Common.Util;
 using Foundation;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -25,6 +26,23 @@ namespace PlatformAbstraction.Mac
         [DllImport("libXPCBridge.dylib", CallingConvention = CallingConvention.Cdecl)]
         public static extern void ScheduleWakeEvent(string time, CallbackDelegate callback);
 
+        /// <summary>
+        /// The helper answers after the call has returned, so each callback is kept here until it has run.
+        /// </summary>
+        private static readonly HashSet<CallbackDelegate> PendingCallbacks = new HashSet<CallbackDelegate>();
+
+        private static CallbackDelegate KeepUntilCalled(Action<IntPtr> onResult)
+        {
+            CallbackDelegate callback = null;
+            callback = (ptr) =>
+            {
+                lock (PendingCallbacks) PendingCallbacks.Remove(callback);
+                onResult(ptr);
+            };
+            lock (PendingCallbacks) PendingCallbacks.Add(callback);
+            return callback;
+        }
+
         public MacXPCBridge() { }
         #region XPC
 
@@ -39,11 +57,11 @@ namespace PlatformAbstraction.Mac
                             "/Library/LaunchDaemons/com.WellaNo.TeamAnywhere.service.plist",
                              "Root",
                             "com.WellaNo.TeamAnywhere.service",
-                            (ptr) =>
+                            KeepUntilCalled((ptr) =>
                             {
                                 string s = Marshal.PtrToStringAnsi(ptr);
                                 Console.WriteLine("XPC result: " + s);
-                            });
+                            }));
         }
 
         public override void StopService()
@@ -57,11 +75,11 @@ namespace PlatformAbstraction.Mac
                             "/Library/LaunchDaemons/com.WellaNo.TeamAnywhere.service.plist",
                              "Root",
                             "com.WellaNo.TeamAnywhere.service",
-                            (ptr) =>
+                            KeepUntilCalled((ptr) =>
                             {
                                 string s = Marshal.PtrToStringAnsi(ptr);
                                 Console.WriteLine("XPC result: " + s);
-                            });
+                            }));
 
 
         }
@@ -76,11 +94,11 @@ namespace PlatformAbstraction.Mac
                             path,
                              "Root",
                             "com.WellaNo.TeamAnywhere.service",
-                            (ptr) =>
+                            KeepUntilCalled((ptr) =>
                             {
                                 string s = Marshal.PtrToStringAnsi(ptr);
                                 Console.WriteLine("XPC result: " + s);
-                            });
+                            }));
         }
 
 
@@ -106,11 +124,11 @@ namespace PlatformAbstraction.Mac
                 return;
             }
             modifyRunAtLoadCmd(path, runAtLoad,
-                           (ptr) =>
+                           KeepUntilCalled((ptr) =>
                            {
                                string s = Marshal.PtrToStringAnsi(ptr);
                                Console.WriteLine("XPC result: " + s);
-                           });
+                           }));
         }
 
 
@@ -125,7 +143,7 @@ namespace PlatformAbstraction.Mac
             LogUtil.LogInfo("start to send ScheduleWakeEvent to service, time=" + time);
             TaskCompletionSource<string> tcs = new TaskCompletionSource<string>();
             ScheduleWakeEvent(time.ToString(), 
-            (ptr) =>
+            KeepUntilCalled((ptr) =>
             {
                 try
                 {
@@ -137,7 +155,7 @@ namespace PlatformAbstraction.Mac
                 {
                     tcs.SetException(ex);
                 }
-            });
+            }));
             return tcs.Task;
         }
         #endregion

@@ -12,7 +12,13 @@ namespace PlatformAbstraction.Mac.Tests
         [Fact]
         public async Task DisplayWake_CompletesWithTheHelpersAnswerForTheSecondsGiven()
         {
-            Assert.Equal("wake scheduled in 30 s", await bridge.DisplayWake(30));
+            Task<string> wake = bridge.DisplayWake(30);
+            // The helper answers after the call has returned, and a collection in between must not lose the callback.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+
+            Assert.Equal("wake scheduled in 30 s", await wake.WaitAsync(TimeSpan.FromSeconds(5)));
         }
 
         [Fact]
