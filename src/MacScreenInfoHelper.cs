@@ -269,12 +269,15 @@ namespace PlatformAbstraction.Mac
         // 通过显示器ID获取缩放系数
         public static double GetScreenScaleByDisplayId(uint displayId)
         {
-            // The displayId argument is ignored; the factor is always taken from the first
-            // NSScreen, and 1.0 is returned if that lookup throws.
+            // The factor is taken from the NSScreen whose screen number is displayId, or from the
+            // first NSScreen when none is, and 1.0 is returned if that lookup throws.
             try
             {
                 double scale = 0.1;
                 scale = AppKit.NSScreen.Screens[0].BackingScaleFactor;
+                foreach (var screen in AppKit.NSScreen.Screens)
+                    if ((screen.DeviceDescription["NSScreenNumber"] as Foundation.NSNumber)?.UInt32Value == displayId)
+                        scale = screen.BackingScaleFactor;
                 return scale;
             }
             catch

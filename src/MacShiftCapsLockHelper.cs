@@ -14,7 +14,7 @@ namespace PlatformAbstraction.Mac
         private static extern IntPtr CGEventSourceCreate(MacKeyCodeHelper.CGEventSourceStateID eventSourceState);
 
         [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGEventSourceFlagsState", CallingConvention = CallingConvention.Cdecl)]
-        private static extern uint CGEventSourceFlagsState(IntPtr source, uint eventType);
+        private static extern ulong CGEventSourceFlagsState(MacKeyCodeHelper.CGEventSourceStateID stateID);
 
         [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGEventCreateKeyboardEvent")]
         private static extern IntPtr CGEventCreateKeyboardEvent(IntPtr source, uint virtualKey, bool keyDown);
@@ -43,7 +43,7 @@ namespace PlatformAbstraction.Mac
 
             try
             {
-                uint flags = CGEventSourceFlagsState(source, 0);
+                ulong flags = CGEventSourceFlagsState(MacKeyCodeHelper.CGEventSourceStateID.HIDSystemState);
 
                 bool caseLockIsOn = (flags & CGEventFlagMaskAlphaShift) != 0;
 

@@ -36,5 +36,7 @@ namespace AppKit
         public static NSScreen[] Screens { get; } = Array.Empty<NSScreen>();
 
         public double BackingScaleFactor { get; }
+
+        public NSDictionary DeviceDescription { get; } = new NSDictionary();
     }
 }
