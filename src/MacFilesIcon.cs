@@ -155,7 +155,7 @@ namespace PlatformAbstraction.Mac
         );
         public override Bitmap GetDriveIcon(string path)
         {
-            return GetIconForFileType(path);
+            return GetIconForFileType("public.volume");
         }
 
         public override Bitmap GetFileIcon(string path, bool small = true)
@@ -165,12 +165,12 @@ namespace PlatformAbstraction.Mac
 
         public override Bitmap GetFolderIcon()
         {
-            return GetIconForFileType("");
+            return GetIconForFileType("public.folder");
         }
 
         public override Bitmap GetFolderIcon(string path)
         {
-            return GetIconForFileType(path);
+            return GetIconForFileType("public.folder");
         }
 
         private static IntPtr NSStringFrom(string s)
@@ -192,8 +192,7 @@ namespace PlatformAbstraction.Mac
         // Get icon for a file type
         public static Bitmap GetIconForFileType(string fileType)
         {
-            // Null, empty, or whitespace input gives null with no call to AppKit. Because of this,
-            // the parameterless GetFolderIcon always returns null.
+            // Null, empty, or whitespace input gives null with no call to AppKit.
             if (string.IsNullOrWhiteSpace(fileType))
                 return null;
 
@@ -206,7 +205,7 @@ namespace PlatformAbstraction.Mac
                 var sshared = sel_registerName("sharedWorkspace");
                 var shared = objc_msgSend_IntPtr(ws, sshared);
 
-                // use NSWorkspace.iconForFileType for extension
+                // use NSWorkspace.iconForFileType for an extension or a type identifier
                 var siconType = sel_registerName("iconForFileType:");
                 var nsType = NSStringFrom(fileType);
                 if (nsType == IntPtr.Zero) return null;
@@ -269,7 +268,9 @@ namespace PlatformAbstraction.Mac
                 // NSPNGFileType is used with no properties, so the PNG uses default encoding.
                 var pngData = objc_msgSend_IntPtr_IntPtr_IntPtr(rep, sReplacePNG, NSPNGFileType, IntPtr.Zero);
 
-                return BitmapFromNSData(pngData);
+                var bitmap = BitmapFromNSData(pngData);
+                objc_release(rep);
+                return bitmap;
             }
             catch (Exception ex)
             {
@@ -391,10 +392,10 @@ namespace PlatformAbstraction.Mac
             RequestFolderAccessAsync(path, "WellaNo Team Anywhere is requesting access to the following folder. Please approve.");
         }
 
-        public void RequestFolderAccessAsync(string path, string prompt = "WellaNo Team Anywhere is requesting access to the following folder. Please approve.")
+        public Task<string[]> RequestFolderAccessAsync(string path, string prompt = "WellaNo Team Anywhere is requesting access to the following folder. Please approve.")
         {
             if (!RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-                return; 
+                return Task.FromResult<string[]>(null);
 
             if (!Directory.Exists(BookmarkDir))
                 Directory.CreateDirectory(BookmarkDir);
@@ -511,10 +512,11 @@ namespace PlatformAbstraction.Mac
                 catch (Exception ex)
                 {
                     // Any failure inside the posted work is stored on the completion source
-                    // instead of being raised on the UI thread.
+                    // instead of being raised on the UI thread, and the caller sees it there.
                     tcs.SetException(ex);
                 }
             });
+            return tcs.Task;
         }
 
         public void SaveDesktopAndDocuments(string path)
@@ -549,8 +551,8 @@ namespace PlatformAbstraction.Mac
 
         /// <summary>
         /// Each URL in ActiveUrls had startAccessingSecurityScopedResource succeed on it, so this
-        /// is the matching stop call. A failure is logged, and the entry is still removed by the
-        /// Clear below.
+        /// is the matching stop call, and it lets go of the URL that RestoreAccessFromBookmark
+        /// retained. A failure is logged, and the entry is still removed by the Clear below.
         /// </summary>
         public override void StopAllAccess()
         {
@@ -562,6 +564,7 @@ namespace PlatformAbstraction.Mac
                     {
                         var sel = sel_registerName("stopAccessingSecurityScopedResource");
                         objc_msgSend_void(kv.Value, sel);
+                        objc_release(kv.Value);
                     }
                     catch (Exception ex)
                     {
@@ -618,8 +621,9 @@ namespace PlatformAbstraction.Mac
                 var sPath = sel_registerName("path");
                 var pathPtr = objc_msgSend_IntPtr(urlPtr, sPath);
                 string path = StringFromNSString(pathPtr);
+                // The resolved URL is autoreleased, so it is retained while it is tracked.
                 if (path!=null)
-                    ActiveUrls[path] = urlPtr;
+                    ActiveUrls[path] = objc_retain(urlPtr);
                 return path;
             }
             catch

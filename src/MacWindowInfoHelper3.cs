@@ -224,6 +224,7 @@ namespace PlatformAbstraction.Mac
 
         // Import AXUIElement methods
         [DllImport("/System/Library/Frameworks/ApplicationServices.framework/Versions/A/Frameworks/Accessibility.framework/Versions/A/Accessibility")]
+        [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool AXIsProcessTrusted();
 
         [DllImport("/System/Library/Frameworks/ApplicationServices.framework/ApplicationServices")]
@@ -240,7 +241,7 @@ namespace PlatformAbstraction.Mac
             IntPtr element,
             IntPtr action);
 
-        [DllImport("/System/Library/Frameworks/ApplicationServices.framework/ApplicationServices")]
+        [DllImport("/System/Library/Frameworks/ApplicationServices.framework/ApplicationServices", EntryPoint = "_AXUIElementGetWindow")]
         private static extern int AXUIElementGetWindow(
             IntPtr element,
             out uint windowId);
@@ -272,10 +273,11 @@ namespace PlatformAbstraction.Mac
                 if (result != 0 || windowsArray == IntPtr.Zero)
                 {
                     MacAppWindow.LogError($"无法获取窗口列表 (错误代码: {result})");
+                    CFRelease(appElement);
                     return;
                 }
 
-                // Find the specific window by title
+                // Find the specific window by its ID, or by title when its ID can't be read
                 bool windowFound = false;
                 try
                 {
@@ -284,6 +286,14 @@ namespace PlatformAbstraction.Mac
                     for (nuint i = 0; i < windowCount; ++i)
                     {
                         IntPtr windowElement = windows.GetItem<NSObject>(i).Handle;
+                        if (AXUIElementGetWindow(windowElement, out uint windowId) == 0)
+                        {
+                            if (windowId != targetWinId)
+                                continue;
+                            result = AXUIElementPerformAction(windowElement, kAXRaiseAction);
+                            windowFound = true;
+                            break;
+                        }
                         IntPtr titleValue;
                         if (AXUIElementCopyAttributeValue(windowElement, kAXTitleAttribute, out titleValue) == 0 && titleValue != IntPtr.Zero)
                         {
@@ -309,6 +319,7 @@ namespace PlatformAbstraction.Mac
                 finally
                 {
                     CFRelease(windowsArray);
+                    CFRelease(appElement);
                 }
 
                 if (!windowFound)
