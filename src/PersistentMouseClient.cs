@@ -47,6 +47,9 @@ namespace PlatformAbstraction.Mac
                 catch (IOException)
                 {
                     Console.WriteLine("Write failed, reconnecting...");
+                    await ReconnectAsync();
+                    await _stream.WriteAsync(lengthPrefix, 0, 4);
+                    await _stream.WriteAsync(combined, 0, combined.Length);
                 }
         }
 
