@@ -76,17 +76,17 @@ namespace PlatformAbstraction.Mac
                     {
                         if (info[kCGWindowNumber] is NSNumber number && number.UInt32Value == windowId)
                         {
-                            if (info[kCGWindowBounds] is NSDictionary NSrect)
+                            if (info[kCGWindowBounds] is NSDictionary boundsDict)
                             {
                                 NSString X = new NSString("X");
                                 NSString Y = new NSString("Y");
                                 NSString Width = new NSString("Width");
                                 NSString Height = new NSString("Height");
 
-                                if (NSrect.TryGetValue(X, out NSObject retX) &&
-                                    NSrect.TryGetValue(Y, out NSObject retY) &&
-                                    NSrect.TryGetValue(Width, out NSObject retWidth) &&
-                                    NSrect.TryGetValue(Height, out NSObject retHeight))
+                                if (boundsDict.TryGetValue(X, out NSObject retX) &&
+                                    boundsDict.TryGetValue(Y, out NSObject retY) &&
+                                    boundsDict.TryGetValue(Width, out NSObject retWidth) &&
+                                    boundsDict.TryGetValue(Height, out NSObject retHeight))
                                 {
                                     NSNumber _x = retX as NSNumber;
                                     NSNumber _y = retY as NSNumber;
@@ -125,7 +125,7 @@ namespace PlatformAbstraction.Mac
             }
         }
 
-        #region AnAppleScript
+        #region BringToFront
 
         /// <summary>
         /// 将指定窗口置顶
@@ -133,16 +133,16 @@ namespace PlatformAbstraction.Mac
         /// <param name="windowId"></param>
         public static void BringAvaloniaWindowToFront(uint windowId)
         {
-            TryRaiseViaAppleScript(windowId);
+            TryRaiseViaAccessibility(windowId);
         }
-        private unsafe static void TryRaiseViaAppleScript(uint windowId)
+        private unsafe static void TryRaiseViaAccessibility(uint windowId)
         {
             NSApplication.SharedApplication.InvokeOnMainThread( () =>
             {
                 try
                 {
                     IntPtr windowList = CGWindowListCopyWindowInfo((uint)CGWindowListOption.IncludingWindow, windowId);
-                    IntPtr windowList2 = IntPtr.Zero;
+                    IntPtr allWindowList = IntPtr.Zero;
 
                     if (windowList == IntPtr.Zero)
                     {
@@ -154,15 +154,15 @@ namespace PlatformAbstraction.Mac
 
                         if (list.Count == 0)
                         {
-                            windowList2 = CGWindowListCopyWindowInfo((uint)CGWindowListOption.All, 0);
+                            allWindowList = CGWindowListCopyWindowInfo((uint)CGWindowListOption.All, 0);
                             // Make sure the window list is valid.
-                            if (windowList2 == IntPtr.Zero)
+                            if (allWindowList == IntPtr.Zero)
                             {
                                 return;
                             }
                             else
                             {
-                                list = new NSArray(windowList2);
+                                list = new NSArray(allWindowList);
                             }
                         }
 
@@ -194,8 +194,8 @@ namespace PlatformAbstraction.Mac
                     {
                         if (windowList != IntPtr.Zero)
                             CFRelease(windowList);
-                        if (windowList2 != IntPtr.Zero)
-                            CFRelease(windowList2);
+                        if (allWindowList != IntPtr.Zero)
+                            CFRelease(allWindowList);
                     }
                 }
                 catch (Exception e)
@@ -220,7 +220,7 @@ namespace PlatformAbstraction.Mac
             BringWindowToFrontUsingAccessibility((uint)targetPid, targetWinId, titleStr);
         }
 
-        #region AnAppleScript2
+        #region Accessibility
 
         // Import AXUIElement methods
         [DllImport("/System/Library/Frameworks/ApplicationServices.framework/Versions/A/Frameworks/Accessibility.framework/Versions/A/Accessibility")]
@@ -334,7 +334,7 @@ namespace PlatformAbstraction.Mac
             }
         }
 
-        #endregion AnAppleScript2
+        #endregion Accessibility
 
         #endregion
     }
