@@ -111,9 +111,9 @@ namespace PlatformAbstraction.Mac
                 return false;
            }
 
-            bool wakeWork = isUserLoggedInOS();
-            XPCBridgeShare.Instance.AllowToTCPConnetService = !wakeWork;
-            return wakeWork;
+            bool userLoggedIn = isUserLoggedInOS();
+            XPCBridgeShare.Instance.AllowToTCPConnetService = !userLoggedIn;
+            return userLoggedIn;
         }
 
 
@@ -180,23 +180,23 @@ namespace PlatformAbstraction.Mac
             }
         }
 
-        private static XPCBridgeShare m_XPCInstacne = null;
+        private static XPCBridgeShare m_XPCInstance = null;
         private static object m_syncXPCLock = new object();
         public static XPCBridgeShare Instance
         {
             get
             {
-                if (m_XPCInstacne == null)
+                if (m_XPCInstance == null)
                 {
                     lock (m_syncXPCLock)
                     {
-                        if (m_XPCInstacne == null)
+                        if (m_XPCInstance == null)
                         {
-                            m_XPCInstacne = new XPCBridgeShare();
+                            m_XPCInstance = new XPCBridgeShare();
                         }
                     }
                 }
-                return m_XPCInstacne;
+                return m_XPCInstance;
             }
         }
 
