@@ -45,9 +45,9 @@ namespace PlatformAbstraction.Mac
             {
                 ulong flags = CGEventSourceFlagsState(MacKeyCodeHelper.CGEventSourceStateID.HIDSystemState);
 
-                bool caseLockIsOn = (flags & CGEventFlagMaskAlphaShift) != 0;
+                bool capsLockIsOn = (flags & CGEventFlagMaskAlphaShift) != 0;
 
-                return caseLockIsOn;
+                return capsLockIsOn;
             }
             finally
             {
@@ -61,7 +61,7 @@ namespace PlatformAbstraction.Mac
         {
             // Queries the combined-session flags (state 0) directly, without creating an event
             // source to release.
-            return (CGEventSourceFlagsState(0) & (Int64)CGEventFlagMaskAlphaShift) != 0;
+            return (CGEventSourceFlagsState(0) & CGEventFlagMaskAlphaShift) != 0;
         }
 
         public static bool IsShiftKeyPressed()
@@ -95,10 +95,9 @@ namespace PlatformAbstraction.Mac
         {
             uint currentModifiers = 0;
 
-            bool curIsUp = isUp;
             bool capslockOn = IsCapsLockOn();
 
-            if (!curIsUp)
+            if (!isUp)
             {
                 currentModifiers = 0;
             }
