@@ -103,7 +103,7 @@ namespace PlatformAbstraction.Mac
         private static extern void objc_msgSend_Void_IntPtr(IntPtr receiver, IntPtr selector, IntPtr arg1);
 
         [DllImport(ObjCLib, EntryPoint = "objc_msgSend")]
-        internal static extern IntPtr objc_msgSend_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr(
+        internal static extern IntPtr objc_msgSend_InitBitmapImageRep(
             IntPtr receiver, IntPtr selector,
             IntPtr planes, nint width, nint height, nint bitsPerSample, nint samplesPerPixel,
             nint hasAlpha, nint isPlanar, IntPtr colorSpaceName, nint bitmapFormat,
@@ -210,8 +210,7 @@ namespace PlatformAbstraction.Mac
                 var nsType = NSStringFrom(fileType);
                 if (nsType == IntPtr.Zero) return null;
 
-                var nsImage = IntPtr.Zero;
-                nsImage = objc_msgSend_IntPtr_IntPtr(shared, siconType, nsType);
+                var nsImage = objc_msgSend_IntPtr_IntPtr(shared, siconType, nsType);
                 if (nsImage == IntPtr.Zero) return null;
 
                 // Every icon is rendered at a fixed 32x32, whatever the small flag was in
@@ -233,15 +232,15 @@ namespace PlatformAbstraction.Mac
             {
                 // Create NSBitmapImageRep for target size
                 var clsBitmapRep = objc_getClass("NSBitmapImageRep");
-                var sAllocInit = sel_registerName("alloc");
+                var sAlloc = sel_registerName("alloc");
                 var sInitForDraw = sel_registerName("initWithBitmapDataPlanes:pixelsWide:pixelsHigh:bitsPerSample:samplesPerPixel:hasAlpha:isPlanar:colorSpaceName:bitmapFormat:bytesPerRow:bitsPerPixel:");
 
                 var colorSpace = NSStringFrom("NSCalibratedRGBColorSpace");
                 // The arguments are 8 bits per sample, 4 samples (RGBA), alpha yes, and planar no.
                 // Null planes make the rep allocate its own pixel buffer, and zero bytesPerRow and
                 // bitsPerPixel let it work those out. For 32x32 that is 32*4 = 128 bytes per row.
-                var rep = objc_msgSend_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr_IntPtr(
-                    objc_msgSend_IntPtr(clsBitmapRep, sAllocInit), sInitForDraw,
+                var rep = objc_msgSend_InitBitmapImageRep(
+                    objc_msgSend_IntPtr(clsBitmapRep, sAlloc), sInitForDraw,
                     IntPtr.Zero, width, height, 8, 4, 1, 0, colorSpace, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                 if (rep == IntPtr.Zero) return null;
 
@@ -264,9 +263,9 @@ namespace PlatformAbstraction.Mac
                 objc_msgSend_Void_IntPtr(clsNSGraphicsContext, sSetCurrent, IntPtr.Zero);
 
                 // Convert bitmap to PNG
-                var sReplacePNG = sel_registerName("representationUsingType:properties:");
+                var sRepresentation = sel_registerName("representationUsingType:properties:");
                 // NSPNGFileType is used with no properties, so the PNG uses default encoding.
-                var pngData = objc_msgSend_IntPtr_IntPtr_IntPtr(rep, sReplacePNG, NSPNGFileType, IntPtr.Zero);
+                var pngData = objc_msgSend_IntPtr_IntPtr_IntPtr(rep, sRepresentation, NSPNGFileType, IntPtr.Zero);
 
                 var bitmap = BitmapFromNSData(pngData);
                 objc_release(rep);
@@ -332,7 +331,7 @@ namespace PlatformAbstraction.Mac
 
             // Convert to PNG NSData
             var selPng = sel_registerName("representationUsingType:properties:");
-            var pngData = objc_msgSend_IntPtr_IntPtr_IntPtr(rep, selPng, 4, IntPtr.Zero); // 4 = NSPNGFileType
+            var pngData = objc_msgSend_IntPtr_IntPtr_IntPtr(rep, selPng, NSPNGFileType, IntPtr.Zero);
 
             var sBytes = sel_registerName("bytes");
             var sLength = sel_registerName("length");
