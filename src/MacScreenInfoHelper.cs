@@ -273,8 +273,7 @@ namespace PlatformAbstraction.Mac
             // first NSScreen when none is, and 1.0 is returned if that lookup throws.
             try
             {
-                double scale = 0.1;
-                scale = AppKit.NSScreen.Screens[0].BackingScaleFactor;
+                double scale = AppKit.NSScreen.Screens[0].BackingScaleFactor;
                 foreach (var screen in AppKit.NSScreen.Screens)
                     if ((screen.DeviceDescription["NSScreenNumber"] as Foundation.NSNumber)?.UInt32Value == displayId)
                         scale = screen.BackingScaleFactor;
@@ -301,8 +300,8 @@ namespace PlatformAbstraction.Mac
                 CGRect bounds = CGDisplayBounds(displayId);
 
                 // 计算宽高比例的平均值
-                double scaleX = (double)width / bounds.size.width;
-                double scaleY = (double)height / bounds.size.height;
+                double scaleX = width / bounds.size.width;
+                double scaleY = height / bounds.size.height;
 
                 // Averages the horizontal and vertical ratios and rounds to one decimal, e.g.
                 // 2880/1440 and 1800/900 give 2.0.
@@ -358,8 +357,8 @@ namespace PlatformAbstraction.Mac
                 uint capturedHeight = CGImageGetHeight(image);
 
                 // 计算缩放比例
-                double scaleX = (double)capturedWidth / bounds.size.width;
-                double scaleY = (double)capturedHeight / bounds.size.height;
+                double scaleX = capturedWidth / bounds.size.width;
+                double scaleY = capturedHeight / bounds.size.height;
 
                 return Math.Round((scaleX + scaleY) / 2, 1);
             }
