@@ -1,4 +1,4 @@
-// Calls each job of the library that runs off macOS once, through the stand-ins in stubs/.
+// Calls each operation of the library that runs off macOS once, through the stand-ins in stubs/.
 // Usage: dotnet run --project example [-- <port of the login-window agent stand-in>]
 using Avalonia;
 using Avalonia.Headless;
