@@ -545,7 +545,7 @@ namespace PlatformAbstraction.Mac
             var ver = Environment.OSVersion.Version;
             // This is a plain "major >= given major" test. Minor and patch versions are never
             // looked at.
-            return ver.Major > major || (ver.Major == major);
+            return ver.Major >= major;
         }
 
         /// <summary>
